@@ -27,6 +27,8 @@ namespace KafkaQueue.Clients
             // Send only queues the message, and its delivery report is written later from the
             // producer's background thread.
             producer.Send(wrapper);
+            // Waits for the delivery report, so the process does not end before the message leaves.
+            producer.Flush(TimeSpan.FromSeconds(10));
         }
     }
 }
