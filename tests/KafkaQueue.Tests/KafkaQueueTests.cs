@@ -100,6 +100,7 @@ namespace KafkaQueue.Tests
             using (IProducer<string, string> producer = new ProducerBuilder<string, string>(new ProducerConfig { BootstrapServers = "localhost:" + port }).Build())
             {
                 producer.Produce("c1", new Message<string, string> { Value = "{}" });
+                producer.Flush(TimeSpan.FromSeconds(10));
             }
             sender.Send(new Document("c1", "unsupported"));
             sender.Send(new Document("c1", "throws"));
