@@ -20,6 +20,7 @@ namespace KafkaQueue.Examples
             {
                 sender.CreateTopic(topic, 1, 1).Wait();
             }
+            sender.Dispose();
 
             KafkaConsumerService service = new KafkaConsumerService(loader.GetConfigValues(), new ConsumerExample());
             Console.CancelKeyPress += (source, e) =>

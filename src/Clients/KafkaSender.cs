@@ -14,7 +14,7 @@ namespace KafkaQueue.Clients
     /// Produces JSON documents keyed by document key, with one producer and one admin client per
     /// instance.
     /// </summary>
-    public class KafkaSender
+    public class KafkaSender : IDisposable
     {
         /**
         * Producer Config
@@ -71,8 +71,8 @@ namespace KafkaQueue.Clients
             String topicName = sender.GetTopicName();
             if (topicName == null)
             {
-                // Falls back to the whole queue_name string, not its space-separated split.
-                topicName = _configLoader.GetServerQueueName();
+                // Falls back to the first topic of queue_name.
+                topicName = _configLoader.GetServerQueueNames()[0];
             }
             // Returns at once, and the callback runs later, once delivery succeeds or fails.
             _producer.Produce(topicName, new Message<string, string>
@@ -173,6 +173,15 @@ namespace KafkaQueue.Clients
         {
             // Blocks until queued messages are delivered or the time runs out.
             _producer.Flush(time);
+        }
+
+        /**
+        * Release producer and admin client
+        */
+        public void Dispose()
+        {
+            _producer.Dispose();
+            _topicCreator.Dispose();
         }
     }
 }

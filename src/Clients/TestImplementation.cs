@@ -29,6 +29,7 @@ namespace KafkaQueue.Clients
             producer.Send(wrapper);
             // Waits for the delivery report, so the process does not end before the message leaves.
             producer.Flush(TimeSpan.FromSeconds(10));
+            producer.Dispose();
         }
     }
 }

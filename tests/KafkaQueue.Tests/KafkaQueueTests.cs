@@ -56,7 +56,7 @@ namespace KafkaQueue.Tests
         public void SendFallsBackToQueueNameAndDropsKeylessDocuments()
         {
             int port = KafkaBroker.Start(0);
-            KafkaSender sender = new KafkaSender(new ConfigLoader<BaseConfigValues>(Settings(port, "queue")).GetConfigValues());
+            KafkaSender sender = new KafkaSender(new ConfigLoader<BaseConfigValues>(Settings(port, "queue other")).GetConfigValues());
             sender.Send(new Document(null, null));
             sender.Send(new Document(null, "invoice"));
             sender.Flush(TimeSpan.FromSeconds(10));
