@@ -22,9 +22,9 @@ namespace KafkaQueue.Clients
         private ProducerConfig producerConfig;
 
         /**
-        * Config Values Loader
+        * Config Values
         */
-        private BaseConfigValues _configLoader;
+        private BaseConfigValues _configValues;
 
         /**
         * Producer client
@@ -44,17 +44,17 @@ namespace KafkaQueue.Clients
         /**
         * Constructor
         */
-        public KafkaSender(BaseConfigValues loader)
+        public KafkaSender(BaseConfigValues configValues)
         {
-            _configLoader = loader;
+            _configValues = configValues;
             _topics = new Dictionary<string, bool>();
             producerConfig = new ProducerConfig()
             {
-                BootstrapServers = _configLoader.GetServerHostAndPort(),
+                BootstrapServers = _configValues.GetServerHostAndPort(),
                 ClientId = Dns.GetHostName()
             };
             // Builds the producer and admin client once.
-            InitClient(_configLoader.GetServerQueueName());
+            InitClient(_configValues.GetServerQueueName());
         }
 
         /**
@@ -72,7 +72,7 @@ namespace KafkaQueue.Clients
             if (topicName == null)
             {
                 // Falls back to the first topic of queue_name.
-                topicName = _configLoader.GetServerQueueNames()[0];
+                topicName = _configValues.GetServerQueueNames()[0];
             }
             // Returns at once, and the callback runs later, once delivery succeeds or fails.
             _producer.Produce(topicName, new Message<string, string>
