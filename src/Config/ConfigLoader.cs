@@ -24,8 +24,8 @@ namespace KafkaQueue.Config
             }
             // The underscored convention maps YAML keys like client_name onto properties with the
             // same names.
-            var _deserializer = new DeserializerBuilder().WithNamingConvention(UnderscoredNamingConvention.Instance).Build();
-            _configValues = _deserializer.Deserialize<T>(configYaml.ToString());
+            var deserializer = new DeserializerBuilder().WithNamingConvention(UnderscoredNamingConvention.Instance).Build();
+            _configValues = deserializer.Deserialize<T>(configYaml.ToString());
         }
 
         public T GetConfigValues()
