@@ -15,7 +15,7 @@ namespace KafkaQueue.Clients
             {
                 throw new Exception("Arguments Not Found");
             }
-            if (args == null || args.Length == 0)
+            if (args.Length == 0)
             {
                 throw new Exception("Arguments Must Be: [property file name]");
             }
